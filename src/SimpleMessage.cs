@@ -1,0 +1,15 @@
+namespace org.talbetec.simplesock
+{
+    /// <summary>
+    /// Message type taken by SimpleMessageClient.sendMessage.
+    /// </summary>
+    class SimpleMessage
+    {
+        public SimpleMessage(int messageId)
+        { 
+        
+        }
+
+
+    }
+}

@@ -33,7 +33,13 @@ namespace org.talbetec.dispatching
         /// </summary>
         public static void invoke(InvokeDelegate d)
         {
-            queue.Add(d);
+            // SSClient aborts its worker threads, which call this; an abort waits while a finally
+            // block runs, so it cannot leave the queue half changed.
+            try { }
+            finally
+            {
+                queue.Add(d);
+            }
         }
 
         private static void dispatch()

@@ -102,6 +102,14 @@ namespace org.talbetec.simplesock
                 return;
             }
 
+			// The worker threads of the last connection end first: they read the fields replaced
+			// here, and would stop the new connection's threads.
+			if (sendThread != null)
+			{
+				sendThread.Join();
+				receiveThread.Join();
+			}
+
 			// A TcpClient cannot be reconnected after closing, so each connect uses a new one and
 			// a fresh queue, and stale data is discarded.
 			if (client != null)
@@ -206,18 +214,18 @@ namespace org.talbetec.simplesock
 
         private void beginSendingAndReceiving()
         {
-            // The receive thread starts before its flags are set; only the send thread is
-            // configured before starting.
+            // Both threads exist before either starts, since whichever ends first stops the other.
+            // The send thread starts first, so that a receive loop that ends at once finds it alive.
             receiveThread = new Thread(beginReceiving);
-            receiveThread.Start();
-
             receiveThread.IsBackground = true;
             receiveThread.Priority = ThreadPriority.Lowest;
 
             sendThread = new Thread(beginSending);
             sendThread.IsBackground = true;
             sendThread.Priority = ThreadPriority.Lowest;
+
             sendThread.Start();
+            receiveThread.Start();
         }
 
         // sender thread
@@ -373,9 +381,9 @@ namespace org.talbetec.simplesock
 
 
 
-            // Set directly without setState, so no state change event is raised here; the worker
-            // threads raise disconnected when they finish.
-            state = CONNECT_STATE.CS_Disconnected;
+            // Raised here; the worker threads, when they finish, find it already set and raise
+            // only onClosed.
+            setState(CONNECT_STATE.CS_Disconnected);
 
         }
         /// <summary>

@@ -141,8 +141,8 @@ namespace org.talbetec.simplesock
 			{
 				// Stop cancels the pending accept, whose callback then sees NotListening and
 				// returns.
-				listener.Stop();
 				state = SSS_State.SSS_NotListening;
+				listener.Stop();
 				
 				Dispatcher.invoke(delegate ()
 				{

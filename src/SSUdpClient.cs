@@ -46,11 +46,13 @@ namespace org.talbetec.simplesock
         {
             if (socket != null)
             {
-                socket.Close();
+                Socket closing = socket;
                 // A closed socket cannot be bound again, so a fresh one is made to let
-                // startListening be called after stop.
+                // startListening be called after stop. It is in place before the close, so the
+                // receive that the close cancels sees it was posted on a socket no longer in use.
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 listening = false;
+                closing.Close();
             }
         }
 
@@ -77,7 +79,7 @@ namespace org.talbetec.simplesock
 
                 EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
 
-                socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, remote);
+                socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, socket);
 
                 // Read after binding so that port 0 resolves to the port actually assigned.
                 listenPort = ((IPEndPoint)socket.LocalEndPoint).Port;
@@ -123,6 +125,10 @@ namespace org.talbetec.simplesock
 
         private void dataReceived(IAsyncResult result)
         {
+            // The receive that stop() cancelled ends quietly: no error, and nothing is re-armed.
+            if (result.AsyncState != socket)
+                return;
+
             try
             {
                 EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
@@ -154,7 +160,7 @@ namespace org.talbetec.simplesock
             EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
 
             // Re-armed even after a failed receive, so one bad datagram does not end listening.
-            socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, remote);
+            socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, socket);
         }
 
         private void throwError(SS_ERROR code, string message)

@@ -381,8 +381,8 @@ namespace org.talbetec.simplesock
 
 
 
-            // Raised here; the worker threads, when they finish, find it already set and raise
-            // only onClosed.
+            // Raised here; the worker threads find it already set when they finish, so it is not
+            // raised a second time.
             setState(CONNECT_STATE.CS_Disconnected);
 
         }

@@ -321,38 +321,43 @@ namespace org.talbetec.simplesock
 
             }
             catch (ThreadAbortException) { }
-
-
-
-
-            // Only a loop that ended without a detected shutdown still needs to disconnect its
-            // side.
-            if (!wasShutdown)
+            finally
             {
-                try
-                {
-                    if (client.Connected)
-                        client.Client.Disconnect(true);
-                }
-                catch (SocketException)
-                {
+                // The send thread may abort this one inside the loop or after it; an abort waits while
+                // a finally block runs, so the cleanup and onClosed always happen.
 
+
+
+
+                // Only a loop that ended without a detected shutdown still needs to disconnect its
+                // side.
+                if (!wasShutdown)
+                {
+                    try
+                    {
+                        if (client.Connected)
+                            client.Client.Disconnect(true);
+                    }
+                    catch (SocketException)
+                    {
+
+                    }
                 }
+
+
+                if (sendThread.IsAlive)
+                    sendThread.Abort();
+
+				setState(CONNECT_STATE.CS_Disconnected);
+
+                Dispatcher.invoke(delegate()
+                {
+                    if (onClosed != null)
+                        onClosed(this);
+                });
+
+
             }
-
-
-            if (sendThread.IsAlive)
-                sendThread.Abort();
-
-			setState(CONNECT_STATE.CS_Disconnected);
-
-            Dispatcher.invoke(delegate()
-            {
-                if (onClosed != null)
-                    onClosed(this);
-            });
-
-
         }
 
         public CONNECT_STATE getConnectionState()

@@ -108,6 +108,19 @@ namespace org.talbetec.simplesock.tests
             c.disconnect();
             Assert.Equal("CS_Disconnected", aLog.next());
             Assert.Equal("closed", aLog.next());
+
+            // A local disconnect while the peer is still sending closes the client's own side too.
+            for (int i = 0; i < 10; i++)
+            {
+                a.connect("127.0.0.1", port);
+                aLog.waitFor("connected");
+                c = new SSClient();
+                c.accept(nextIncoming());
+                c.send(new byte[1000000]);
+                aLog.waitFor("got");
+                a.disconnect();
+                aLog.waitFor("closed");
+            }
         }
 
         [Fact]

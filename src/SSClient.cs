@@ -1,5 +1,6 @@
 using org.talbetec.dispatching;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
@@ -50,7 +51,8 @@ namespace org.talbetec.simplesock
 
         private bool abortConnecting;
 
-        private Queue<byte[]> sendqueue;
+        // Filled by the callers of send and emptied by the send thread, so it must be thread-safe.
+        private ConcurrentQueue<byte[]> sendqueue;
 
         /// <summary>
         /// Must run once before any events can be delivered, since every event goes through the
@@ -64,7 +66,7 @@ namespace org.talbetec.simplesock
 
         public SSClient()
         {
-            sendqueue = new Queue<byte[]>();
+            sendqueue = new ConcurrentQueue<byte[]>();
 
             client = new TcpClient();
             setState(CONNECT_STATE.CS_Disconnected);
@@ -116,7 +118,7 @@ namespace org.talbetec.simplesock
 				client.Close();
 
             client = new TcpClient();
-            sendqueue = new Queue<byte[]>();
+            sendqueue = new ConcurrentQueue<byte[]>();
 
             this.host = host;
             this.port = port;
@@ -239,9 +241,9 @@ namespace org.talbetec.simplesock
                 {
                     Thread.Sleep(1);
 
-                    while (sendqueue.Count > 0)
+                    byte[] data;
+                    while (sendqueue.TryDequeue(out data))
                     {
-                        byte[] data = sendqueue.Dequeue();
                         client.Client.Send(data);
                     }
                 }

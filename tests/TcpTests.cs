@@ -68,6 +68,13 @@ namespace org.talbetec.simplesock.tests
             Assert.Equal("got ping", bLog.next());
             b.send(bytes("pong"));
             Assert.Equal("got pong", aLog.next());
+
+            // Sends queued while the send thread empties the queue all arrive.
+            for (int i = 0; i < 200000; i++)
+                a.send(bytes("x"));
+            int got = 0;
+            while (got < 200000)
+                got += bLog.next().Length - "got ".Length;
         }
 
         [Fact]

@@ -125,15 +125,16 @@ namespace org.talbetec.simplesock
 
         private void dataReceived(IAsyncResult result)
         {
+            Socket receiving = (Socket)result.AsyncState;
             // The receive that stop() cancelled ends quietly: no error, and nothing is re-armed.
-            if (result.AsyncState != socket)
+            if (receiving != socket)
                 return;
 
             try
             {
                 EndPoint sender = new IPEndPoint(IPAddress.Any, 0);
 
-                int size = socket.EndReceiveFrom(result, ref sender);
+                int size = receiving.EndReceiveFrom(result, ref sender);
 
                 // Copy exactly the received length, e.g. 12 bytes of the 16384-byte buffer, so the
                 // handler gets an array sized to the datagram.
@@ -152,15 +153,22 @@ namespace org.talbetec.simplesock
             }
             catch (Exception ex)
             {
-                throwError(SS_ERROR.SSE_ReceiveFailed, "Receiving data failes: " + ex.Message);
+                // stop() may have closed the socket since the check above; that is no failure.
+                if (receiving == socket)
+                    throwError(SS_ERROR.SSE_ReceiveFailed, "Receiving data failes: " + ex.Message);
             }
 
             
             // listen for more data
             EndPoint remote = new IPEndPoint(IPAddress.Any, 0);
 
-            // Re-armed even after a failed receive, so one bad datagram does not end listening.
-            socket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, socket);
+            // Re-armed even after a failed receive, so one bad datagram does not end listening. It stays
+            // on the socket this receive was posted on; once stop() has closed that, nothing is re-armed.
+            try
+            {
+                receiving.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref remote, dataReceived, receiving);
+            }
+            catch (ObjectDisposedException) { }
         }
 
         private void throwError(SS_ERROR code, string message)

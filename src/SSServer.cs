@@ -130,9 +130,15 @@ namespace org.talbetec.simplesock
 		
 		private void beginListening()
 		{
-			
-			listener.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), listener);
-			
+			try
+			{
+				listener.BeginAcceptTcpClient(new AsyncCallback(DoAcceptTcpClientCallback), listener);
+			}
+			catch (InvalidOperationException)
+			{
+				// stopListening stopped the listener while a callback re-armed it (a disposed one throws
+				// the subclass ObjectDisposedException); there is nothing left to accept on.
+			}
 		}
 		
 		public void stopListening()

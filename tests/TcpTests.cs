@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace org.talbetec.simplesock.tests
@@ -46,6 +48,21 @@ namespace org.talbetec.simplesock.tests
         private static byte[] bytes(string s)
         {
             return Encoding.ASCII.GetBytes(s);
+        }
+
+        /// <summary>
+        /// Holds the server's accept callback at the line it prints, until go is set.
+        /// </summary>
+        private class PausingWriter : StringWriter
+        {
+            public ManualResetEvent written = new ManualResetEvent(false);
+            public ManualResetEvent go = new ManualResetEvent(false);
+
+            public override void WriteLine(string s)
+            {
+                written.Set();
+                go.WaitOne();
+            }
         }
 
         [Fact]
@@ -161,6 +178,18 @@ namespace org.talbetec.simplesock.tests
             Events aLog = Events.watch(a);
             a.connect("127.0.0.1", port);
             aLog.waitFor("SSE_ConnectionFailed");
+
+            // A connection accepted just as the listener stops is still handed on.
+            server.listen(port);
+            TextWriter stdout = Console.Out;
+            PausingWriter pause = new PausingWriter();
+            Console.SetOut(pause);
+            TcpClient peer = new TcpClient("127.0.0.1", port);
+            Assert.True(pause.written.WaitOne(5000));
+            server.stopListening();
+            pause.go.Set();
+            Console.SetOut(stdout);
+            nextIncoming();
         }
 
         [Fact]

@@ -439,7 +439,9 @@ namespace org.talbetec.simplesock
 
             incomingBuffer.AddRange(data);
 
-            // first two bytes should be message length
+            // first two bytes should be message length; a chunk may bring only the first of them
+            if (incomingBuffer.Count < 2)
+                return;
             int len = incomingBuffer[0] * 256 + incomingBuffer[1];
 
             if(incomingBuffer.Count >= len)

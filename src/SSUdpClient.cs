@@ -106,7 +106,7 @@ namespace org.talbetec.simplesock
             clientPort = port;
 
             socket.BeginSendTo(data, 0, data.Length, SocketFlags.None,
-                              (EndPoint)(new IPEndPoint(IPAddress.Parse(ip), port)), OnSent, null);
+                              new IPEndPoint(IPAddress.Parse(ip), port), OnSent, null);
         }
 
         private void OnSent(IAsyncResult result)

@@ -23,7 +23,7 @@ namespace org.talbetec.simplesock
 			// Bytes above 127 decode as '?', and the same holds for characters sent through
 			// send(string).
 			if (onStringData != null)
-				onStringData(this, new string(Encoding.ASCII.GetChars(data)));  ;
+				onStringData(this, new string(Encoding.ASCII.GetChars(data)));
 		}
 		
 		public void send(string data)

@@ -282,7 +282,6 @@ namespace org.talbetec.simplesock
                 BinaryReader reader = new BinaryReader(client.GetStream());
                 while (client.Connected)
                 {
-                    int avail = client.Available;
                     byte[] receiveBuffer = new byte[1024];
 
                     
@@ -293,7 +292,7 @@ namespace org.talbetec.simplesock
 
                         // Blocks until data arrives; 0 bytes means the peer closed the connection
                         // gracefully.
-                        int byteGot = client.Client.Receive(receiveBuffer, 1024, SocketFlags.None);
+                        int byteGot = client.Client.Receive(receiveBuffer, receiveBuffer.Length, SocketFlags.None);
 
                         if (byteGot > 0)
                         {
@@ -327,9 +326,6 @@ namespace org.talbetec.simplesock
             {
                 // The send thread may abort this one inside the loop or after it; an abort waits while
                 // a finally block runs, so the cleanup and onClosed always happen.
-
-
-
 
                 // Only a loop that ended without a detected shutdown still needs to disconnect its
                 // side.
